@@ -168,7 +168,7 @@ namespace Microsoft.Samples.SqlServer.RowLevelSecurity.LabelConfigurationEngine
         {
             if (Disposed)
             {
-                throw DisposedException("LabelConfigurationEngine.DatabaseSink.PreApply");
+                throw DisposedException("LabelConfigurationEngine.FileSink.PreApply");
             }
 
             // Pre-work can be queued before Initialize, because this only appends to memory and

@@ -327,7 +327,7 @@ namespace Microsoft.Samples.SqlServer.RowLevelSecurity.LabelConfigurationEngine
                 {
                     cmd.Parameters.AddWithValue("@LabelPolicyName", LabelPolicyName);
                     object check = cmd.ExecuteScalar();
-                    if(!Convert.IsDBNull(check))
+                    if(check != null && !Convert.IsDBNull(check))
                     {
                         retval = (string)check;
                     }
