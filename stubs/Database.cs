@@ -17,6 +17,9 @@ namespace SqlServerStandIn
         private static readonly Regex _Brackets = new Regex(@"\[((?:[^\]]|\]\])*)\]");
         private static readonly Regex _Count = new Regex(@"COUNT\(\*\)", RegexOptions.IgnoreCase);
         private static readonly Regex _IfExists = new Regex(@"^\s*if\s+exists\s*\(", RegexOptions.IgnoreCase);
+        private static readonly Regex _TableFunction = new Regex(
+            @"CREATE\s+FUNCTION\s+(\S+)\s*\(@(\w+)\s+(\w+(?:\(\d+\))?)\)\s*RETURNS\s+@(\w+)\s+TABLE\s*(\(.*?\))\s*AS\s+BEGIN\s+INSERT\s+INTO\s+@\4\s+(.*?)\s+RETURN\s+END",
+            RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
         /// <summary>
         /// The connection string of a PostgreSQL database, on the server that PGHOST, PGPORT and
@@ -94,6 +97,12 @@ namespace SqlServerStandIn
         /// </summary>
         private static string Translate(string sql)
         {
+            // A multi-statement table-valued function becomes a set-returning SQL function whose
+            // body is the SELECT that fills its table.
+            sql = _TableFunction.Replace(sql, m => Regex.Replace(
+                "CREATE FUNCTION " + m.Groups[1] + " (" + m.Groups[2] + " " + m.Groups[3] + ") RETURNS TABLE " + m.Groups[5]
+                + " LANGUAGE sql AS $$ " + m.Groups[6].Value.Replace("@" + m.Groups[2], m.Groups[2].Value) + " $$",
+                @"\bnvarchar\b", "varchar", RegexOptions.IgnoreCase));
             sql = _Brackets.Replace(sql, m => "\"" + m.Groups[1].Value.Replace("]]", "]") + "\"");
             return _Count.Replace(sql, "CAST(COUNT(*) AS int)");
         }

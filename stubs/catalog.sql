@@ -41,6 +41,26 @@ CREATE FUNCTION sys.database_principal_id(principal text) RETURNS int LANGUAGE s
     SELECT principal_id FROM sys.database_principals WHERE name = principal
 $$;
 
+-- A view's reference to a table is schema-bound (class 1): PostgreSQL refuses to drop what a view
+-- reads. A reference recorded for a routine body (BEGIN ATOMIC) is class 0.
+CREATE VIEW sys.sql_dependencies AS
+SELECT DISTINCT CASE WHEN r.oid IS NULL THEN 0 ELSE 1 END AS class,
+    coalesce(r.ev_class, d.objid)::int AS object_id, d.refobjid::int AS referenced_major_id
+FROM pg_depend d LEFT JOIN pg_rewrite r ON d.classid = 'pg_rewrite'::regclass AND r.oid = d.objid
+WHERE d.classid IN ('pg_rewrite'::regclass, 'pg_proc'::regclass)
+    AND d.refclassid = 'pg_class'::regclass AND d.deptype = 'n' AND d.refobjid <> coalesce(r.ev_class, 0);
+
+-- Rights granted on schemas (class 3) and on tables and views (class 1), the owner's own left out.
+CREATE VIEW sys.database_permissions AS
+SELECT 3 AS class, n.oid::int AS major_id, sys.principal_id(a.grantee) AS grantee_principal_id,
+    a.privilege_type::varchar AS permission_name
+FROM pg_namespace n, aclexplode(n.nspacl) a
+WHERE a.grantee <> n.nspowner
+UNION ALL
+SELECT 1, c.oid::int, sys.principal_id(a.grantee), a.privilege_type::varchar
+FROM pg_class c, aclexplode(c.relacl) a
+WHERE a.grantee <> c.relowner AND c.relkind IN ('r', 'v');
+
 -- IMMUTABLE, so that a call with a constant name is evaluated once, when the query is planned,
 -- and not once for each row that it is compared with.
 CREATE FUNCTION sys.object_id(qualified text) RETURNS int LANGUAGE sql IMMUTABLE AS $$

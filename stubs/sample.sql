@@ -2,6 +2,7 @@
 -- in dbo and "Secret Projects" in schema SecretProjects, owned by a role other than the database owner.
 -- Names that the library puts in brackets are created quoted, in its case; the others unquoted.
 CREATE ROLE policy_owner;
+CREATE ROLE label_reader;
 
 CREATE TABLE dbo.tblLabelPolicy (
     ID uuid PRIMARY KEY,
@@ -70,3 +71,18 @@ INSERT INTO "SecretProjects".tblMarking VALUES
 INSERT INTO "SecretProjects".tblMarkingHierarchy VALUES
     (10, 'cls_topsecret', 10, 'cls_secret');
 INSERT INTO "SecretProjects"."tblUniqueLabel" VALUES (1, 'SECRET'), (2, 'TOP SECRET'), (3, 'TOP SECRET APOLLO');
+
+-- Outside the schema of "Secret Projects": a view that reads one of its tables (schema-bound), a
+-- function whose body reads another (not schema-bound), and a role with rights on the schema and on
+-- a table. "Standard" has none.
+CREATE SCHEMA reports;
+CREATE VIEW reports.label_list AS SELECT ID, Label FROM "SecretProjects"."tblUniqueLabel";
+-- Npgsql splits a command at each semicolon outside quotes, so BEGIN ATOMIC goes through EXECUTE.
+DO $$ BEGIN EXECUTE $f$
+CREATE FUNCTION reports.category_count() RETURNS bigint LANGUAGE sql
+BEGIN ATOMIC
+    SELECT count(*) FROM "SecretProjects".tblCategory;
+END
+$f$; END $$;
+GRANT USAGE ON SCHEMA "SecretProjects" TO label_reader;
+GRANT SELECT ON "SecretProjects".tblMarking TO label_reader;

@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Linq;
 using Microsoft.Samples.SqlServer.RowLevelSecurity.LabelConfigurationEngine;
 using Microsoft.Samples.SqlServer.RowLevelSecurity.LabelInfo;
@@ -128,6 +129,40 @@ namespace Security.Tests
         public void CountsThePolicysUniqueLabels()
         {
             Assert.Equal(3, LabelledDatabase.GetLabelCount(_Sample, "Secret Projects"));
+        }
+
+        [Fact]
+        public void FindsObjectDependenciesWithAndWithoutTheSchemaBoundFilter()
+        {
+            Assert.True(LabelledDatabase.LabelPolicyHasDependencies(_Sample, "Secret Projects", true));
+
+            DataTable schemaBound = LabelledDatabase.GetLabelPolicyDependencies(_Sample, "Secret Projects", true).Tables[0];
+            DataRow view = Assert.Single(schemaBound.Rows.Cast<DataRow>());
+            Assert.Equal(("reports", "label_list", "V", "tblUniqueLabel"),
+                ((string)view["SchemaName"], (string)view["ObjectName"], (string)view["ObjectType"], (string)view["ReferencedName"]));
+
+            DataTable all = LabelledDatabase.GetLabelPolicyDependencies(_Sample, "Secret Projects", false).Tables[0];
+            Assert.Equal(new[] { "category_count", "label_list" }, all.Rows.Cast<DataRow>().Select(r => (string)r["ObjectName"]).OrderBy(n => n));
+            Assert.Equal(0, Convert.ToInt32(all.Select("ObjectName = 'category_count'").Single()["class"]));
+        }
+
+        [Fact]
+        public void FindsPrincipalDependencies()
+        {
+            Assert.True(LabelledDatabase.LabelPolicyPrincipalsHaveDependencies(_Sample, "Secret Projects"));
+
+            DataTable rows = LabelledDatabase.GetLabelPolicyPrincipalDependencies(_Sample, "Secret Projects").Tables[0];
+            Assert.Equal(new[] { "label_reader SELECT 1 tblmarking", "label_reader USAGE 3 " },
+                rows.Rows.Cast<DataRow>().Select(r => r["PrincipalName"] + " " + r["PermissionName"] + " " + r["class"] + " " + r["ObjectName"]).OrderBy(n => n));
+        }
+
+        [Fact]
+        public void APolicyWithoutDependenciesHasNone()
+        {
+            Assert.False(LabelledDatabase.LabelPolicyHasDependencies(_Sample, "Standard", false));
+            Assert.Empty(LabelledDatabase.GetLabelPolicyDependencies(_Sample, "Standard", false).Tables[0].Rows);
+            Assert.False(LabelledDatabase.LabelPolicyPrincipalsHaveDependencies(_Sample, "Standard"));
+            Assert.Empty(LabelledDatabase.GetLabelPolicyPrincipalDependencies(_Sample, "Standard").Tables[0].Rows);
         }
 
         [Fact]

@@ -6,7 +6,7 @@ RETURNS @Dependencies TABLE
     PrincipalName sysname,
     PermissionName nvarchar(128),
     class tinyint,
-    ObjectName sysname NULL
+    ObjectName sysname
 )
 AS
 BEGIN
