@@ -276,9 +276,10 @@ namespace SqlServerStandIn
                     {
                         Session session = sessions[id];
                         session.Received++;
-                        if (Collect(session, packet))
+                        byte[] message = Collect(session, packet);
+                        if (message != null)
                         {
-                            Serve(session, packet[0]);
+                            Serve(session, packet[0], message);
                         }
                     }
                 }
@@ -302,12 +303,19 @@ namespace SqlServerStandIn
         }
 
         /// <summary>
-        /// Adds a TDS packet to the session's message; true when it was the message's last.
+        /// Adds a TDS packet to the session's message, and returns the whole message when it was
+        /// its last packet, else null.
         /// </summary>
-        private static bool Collect(Session session, byte[] packet)
+        private static byte[] Collect(Session session, byte[] packet)
         {
             session.Message.Write(packet, 8, packet.Length - 8);
-            return (packet[1] & 0x01) != 0;
+            if ((packet[1] & 0x01) == 0)
+            {
+                return null;
+            }
+            byte[] retval = session.Message.ToArray();
+            session.Message = new MemoryStream();
+            return retval;
         }
 
         /// <summary>
@@ -321,10 +329,9 @@ namespace SqlServerStandIn
                 byte[] packet = new byte[header[2] << 8 | header[3]];
                 header.CopyTo(packet, 0);
                 _Stream.ReadExactly(packet, 8, packet.Length - 8);
-                if (Collect(connection, packet))
+                byte[] retval = Collect(connection, packet);
+                if (retval != null)
                 {
-                    byte[] retval = connection.Message.ToArray();
-                    connection.Message = new MemoryStream();
                     return retval;
                 }
             }
@@ -333,10 +340,8 @@ namespace SqlServerStandIn
         /// <summary>
         /// Runs a request (SQL batch, RPC or attention) and sends the reply.
         /// </summary>
-        private void Serve(Session session, byte type)
+        private void Serve(Session session, byte type, byte[] message)
         {
-            byte[] message = session.Message.ToArray();
-            session.Message = new MemoryStream();
             TokenWriter reply = new TokenWriter();
             int pos = message.Length > 0 ? BitConverter.ToInt32(message, 0) : 0; // ALL_HEADERS
             if (type == 0x01)
