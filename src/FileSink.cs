@@ -144,8 +144,7 @@ namespace Microsoft.Samples.SqlServer.RowLevelSecurity.LabelConfigurationEngine
 
             if (!Initialized)
             {
-                InvalidOperationException ex = NotInitializedException("LabelConfigurationEngine.FileSink.Annotate");
-                throw ex;
+                throw NotInitializedException("LabelConfigurationEngine.FileSink.Annotate");
             }
 
             // Annotations are written as given, with no GO. The caller must supply text that is
@@ -213,8 +212,7 @@ namespace Microsoft.Samples.SqlServer.RowLevelSecurity.LabelConfigurationEngine
 
             if (!Initialized)
             {
-                InvalidOperationException ex = NotInitializedException("LabelConfigurationEngine.FileSink.Apply");
-                throw ex;
+                throw NotInitializedException("LabelConfigurationEngine.FileSink.Apply");
             }
 
             // The check comes after the disposed and initialized checks, so those errors take
@@ -281,8 +279,7 @@ namespace Microsoft.Samples.SqlServer.RowLevelSecurity.LabelConfigurationEngine
 
             if (!Initialized)
             {
-                InvalidOperationException ex = NotInitializedException("LabelConfigurationEngine.FileSink.CompleteWork");
-                throw ex;
+                throw NotInitializedException("LabelConfigurationEngine.FileSink.CompleteWork");
             }
 
             // After Close, Initialized still reports true because the stream reference is kept,
@@ -328,8 +325,7 @@ namespace Microsoft.Samples.SqlServer.RowLevelSecurity.LabelConfigurationEngine
                 // This file should have been empty when we opened it fresh, so
                 // this shouldn't really fail unless someone else is trying
                 // to open it.
-                LabelPolicyGenerationException newex = new LabelPolicyGenerationException("Failed to delete file (" + _ScriptFile + ") in FileSink.AbortWork.  See InnerException for details.", ex);
-                throw newex;
+                throw new LabelPolicyGenerationException("Failed to delete file (" + _ScriptFile + ") in FileSink.AbortWork.  See InnerException for details.", ex);
             }
 
         }
