@@ -389,7 +389,7 @@ namespace Microsoft.Samples.SqlServer.RowLevelSecurity.LabelConfigurationEngine
                 string query =
                     "SELECT DATABASE_PRINCIPAL_ID(@PrincipalName)";
 
-                using(SqlCommand cmd = new SqlCommand(query.ToString(), conn))
+                using(SqlCommand cmd = new SqlCommand(query, conn))
                 {
                     cmd.Parameters.AddWithValue("@PrincipalName", PrincipalName);
                     object check = cmd.ExecuteScalar();
